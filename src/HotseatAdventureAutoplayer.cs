@@ -287,7 +287,7 @@ namespace SongsOfConquest.Client.Autoplay
             if (_shutdownTimer >= _secondsOfNoActivityBeforeShutdown)
             {
                 Debug.LogError(
-                    $"The adventure AI have not made a decision during the last {_secondsOfNoActivityBeforeShutdown}ms and have probably stopped functioning.");
+                    $"The adventure AI have not made a decision during the last {_secondsOfNoActivityBeforeShutdown}s and have probably stopped functioning.");
                 // The timer restarts after each timeout. If bug reports are off, the error is
                 // logged again after each further 900 of idle time instead of only once.
                 _shutdownTimer = 0;
