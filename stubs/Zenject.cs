@@ -39,8 +39,11 @@ namespace Zenject {
             Contracts = contracts.ToArray();
         }
 
-        internal Type[] Contracts { get; }
-        internal Type Consumer { get; private set; }
+        private Type[] Contracts { get; }
+        private Type Consumer { get; set; }
+
+        /// <summary>Whether this binding serves the contract to the consumer (null when resolved directly).</summary>
+        internal bool Serves(Type contract, Type consumer) => Contracts.Contains(contract) && (Consumer == null || Consumer == consumer);
 
         public Binding FromInstance(object instance) {
             _instance = instance;
@@ -91,7 +94,7 @@ namespace Zenject {
         public bool HasBinding<T>() => Find(typeof(T), null) != null;
 
         public List<T> ResolveAll<T>() =>
-            _bindings.Where(b => b.Consumer == null && b.Contracts.Contains(typeof(T))).Select(b => (T)b.Get()).ToList();
+            _bindings.Where(b => b.Serves(typeof(T), null)).Select(b => (T)b.Get()).ToList();
 
         public T Instantiate<T>() => (T)Instantiate(typeof(T), new (Type, object)[] { });
 
@@ -122,7 +125,7 @@ namespace Zenject {
         }
 
         private Binding Find(Type contract, Type consumer) =>
-            _bindings.FirstOrDefault(b => b.Contracts.Contains(contract) && (b.Consumer == null || b.Consumer == consumer))
+            _bindings.FirstOrDefault(b => b.Serves(contract, consumer))
             ?? _parent?.Find(contract, consumer);
 
         private object Resolve(Type contract, Type consumer) {
