@@ -101,10 +101,10 @@ namespace SongsOfConquest.Client.Gamestate {
                 container.BindInterfacesAndSelfTo<AdventureMapProvider>().AsSingle();
                 container.Bind<IGame>().FromInstance(new Game(new ServerLobbyFacade(_json), new AiAdventureDifficultySettings()));
             } else if (name == SceneType.Adventure.SceneName) {
-                var data = container.Resolve<MapProviderData>();
-                var facade = new ClientAdventureFacade(new Level(new GameMap(new MapMetadata(data.name, data.playerCount))));
+                var map = new AdventureMapProvider().GetLevel(container.Resolve<MapProviderData>(), null, default).GetAwaiter().GetResult();
+                var facade = new ClientAdventureFacade(new Level(map));
                 container.BindInterfacesAndSelfTo<ClientAdventureFacade>().FromInstance(facade);
-                container.BindInterfacesAndSelfTo<GameSaver>().FromInstance(new GameSaver(_json, facade.Level.GetMap()));
+                container.BindInterfacesAndSelfTo<GameSaver>().FromInstance(new GameSaver(_json, map));
                 container.BindInterfacesAndSelfTo<CameraController>().AsSingle();
                 container.BindInterfacesAndSelfTo<CartographyConverter>().AsSingle();
                 container.BindInterfacesAndSelfTo<SelectionHandler>().AsSingle();
