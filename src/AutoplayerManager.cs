@@ -71,11 +71,11 @@ namespace SongsOfConquest.Client.Autoplay {
                 // null for that scene.
                 DiContainer sceneContainer = null;
 
-                var sceneContexts = scene.GetRootGameObjects();
-                foreach (var context in sceneContexts) {
+                var rootGameObjects = scene.GetRootGameObjects();
+                foreach (var rootGameObject in rootGameObjects) {
                     // The first context found wins; any further SceneContexts in the scene are
                     // ignored.
-                    var zenjectSceneContext = context.GetComponentInChildren<SceneContext>();
+                    var zenjectSceneContext = rootGameObject.GetComponentInChildren<SceneContext>();
                     if (zenjectSceneContext != null) {
                         sceneContainer = zenjectSceneContext.Container;
                         break;
