@@ -232,8 +232,8 @@ namespace SongsOfConquest.Client.Autoplay
                 });
         }
 
-        private int AdventureMapRotationIndex;
-        private int AdventureSeedRotationIndex;
+        private int _adventureMapRotationIndex;
+        private int _adventureSeedRotationIndex;
 
         /// <summary>
         /// Rotation indices wrap around with modulo. With 3 entries, the calls return 0, 1, 2, 0
@@ -242,15 +242,15 @@ namespace SongsOfConquest.Client.Autoplay
         /// </summary>
         private int GetNextRandomSeedIndex()
         {
-            var index = AdventureSeedRotationIndex % _adventureSeedRotation.Length;
-            ++AdventureSeedRotationIndex;
+            var index = _adventureSeedRotationIndex % _adventureSeedRotation.Length;
+            ++_adventureSeedRotationIndex;
             return index;
         }
 
         private int GetNextAdventureMapIndex()
         {
-            var index = AdventureMapRotationIndex % _adventureMapRotation.Length;
-            ++AdventureMapRotationIndex;
+            var index = _adventureMapRotationIndex % _adventureMapRotation.Length;
+            ++_adventureMapRotationIndex;
             return index;
         }
 
@@ -477,7 +477,7 @@ namespace SongsOfConquest.Client.Autoplay
         {
             // An empty faction list would keep the distribution loop below from ever ending, so
             // this check must run before it.
-            var allAvailableFactionIds = GetAllAllAvailableFactionIds();
+            var allAvailableFactionIds = GetAllAvailableFactionIds();
             if (!allAvailableFactionIds.Any())
             {
                 throw new InvalidOperationException("No factions available, cannot start the autoplayer");
@@ -568,7 +568,7 @@ namespace SongsOfConquest.Client.Autoplay
             return distributedRandomFactionIds;
         }
 
-        private List<int> GetAllAllAvailableFactionIds()
+        private List<int> GetAllAvailableFactionIds()
         {
             var allAvailableFactions = new List<int>();
             // Index 0 is never considered. Only factions allowed by the active content profile are
