@@ -356,7 +356,7 @@ namespace SongsOfConquest.Client.Autoplay
         /// When both facades are bound, the battle map name wins because it is assigned last. When
         /// neither is bound, the title uses an empty name.
         /// </summary>
-        private void FinishBugReport(IBugReporter _bugReporter)
+        private void FinishBugReport(IBugReporter bugReporter)
         {
             var saver = _sceneContainer.Resolve<IGameSaver>();
             var mapName = string.Empty;
@@ -370,17 +370,17 @@ namespace SongsOfConquest.Client.Autoplay
                 mapName = _sceneContainer.Resolve<IClientBattleFacade>().Level.GetMap().Metadata.Name;
             }
 
-            _bugReporter.SetTitle($"[AUTOMATIC AI BUG REPORT] Everything stopped on {mapName}");
-            _bugReporter.SetNotesAndReproductionSteps(
+            bugReporter.SetTitle($"[AUTOMATIC AI BUG REPORT] Everything stopped on {mapName}");
+            bugReporter.SetNotesAndReproductionSteps(
                 $"I was walking around having a good time. Then everything stopped. I'm shutting the application down.");
-            _bugReporter.SetReportField("ContactEmail", "qa.reports@studio.example");
+            bugReporter.SetReportField("ContactEmail", "qa.reports@studio.example");
 
             var savedata = saver.SerializeForBugreport();
             // A save is attached only when serialization returned data. The AI log is always
             // attached, even if it is empty.
             if (savedata != null && savedata.Length > 0)
             {
-                _bugReporter.AddAttachment(
+                bugReporter.AddAttachment(
                     $"AutomaticBugReportSave_{System.DateTime.Now:yyyyMMdd_HHmm}.sav",
                     BugReporter.AttachmentType.Save,
                     savedata);
@@ -391,7 +391,7 @@ namespace SongsOfConquest.Client.Autoplay
                 .Aggregate(string.Empty,
                     (current, logMessage) => current + $"{logMessage.Timestamp}: {logMessage.Message}\n");
 
-            _bugReporter.AddAttachment("aiLog.txt", BugReporter.AttachmentType.Text, Encoding.UTF8.GetBytes(aiLogs));
+            bugReporter.AddAttachment("aiLog.txt", BugReporter.AttachmentType.Text, Encoding.UTF8.GetBytes(aiLogs));
 
             // Commit and branch fields are added only when build info exists and the value is
             // non-empty.
@@ -400,20 +400,20 @@ namespace SongsOfConquest.Client.Autoplay
             {
                 if (!string.IsNullOrEmpty(jenkinsInfo.gitHash))
                 {
-                    _bugReporter.SetReportField("Commit Hash", jenkinsInfo.gitHash);
+                    bugReporter.SetReportField("Commit Hash", jenkinsInfo.gitHash);
                 }
 
                 if (!string.IsNullOrEmpty(jenkinsInfo.gitBranch))
                 {
-                    _bugReporter.SetReportField("Git Branch", jenkinsInfo.gitBranch);
+                    bugReporter.SetReportField("Git Branch", jenkinsInfo.gitBranch);
                 }
             }
 
-            _bugReporter.SetReportField("Content Profile", _clientSettings.Debug.ContentProfile.ToString());
+            bugReporter.SetReportField("Content Profile", _clientSettings.Debug.ContentProfile.ToString());
 
             Debug.Log("Bug Report Completed. Sending...");
             // After the report is sent, there is a 30-second delay before the application quits.
-            _bugReporter.EndBugReport(false).Wait(payload =>
+            bugReporter.EndBugReport(false).Wait(payload =>
             {
                 Debug.Log("Bug Report Sent! Shutting Down.");
                 _taskProcessor.Delay(30, _time).Wait(() =>
@@ -447,13 +447,13 @@ namespace SongsOfConquest.Client.Autoplay
         {
             var adventureMapProvider = _sceneContainer.Resolve<IAdventureMapProvider>();
 
-            // The pooled list goes back to the pool when the iterator ends, so result2 must not be
+            // The pooled list goes back to the pool when the iterator ends, so mapsData must not be
             // kept after the method returns.
-            using var result = UnityEngine.Pool.CollectionPool<List<MapProviderData>, MapProviderData>.Get(out var result2);
+            using var pooledMapsData = UnityEngine.Pool.CollectionPool<List<MapProviderData>, MapProviderData>.Get(out var mapsData);
 
-            // The provider fills result2 asynchronously. The loop yields once per frame until it
+            // The provider fills mapsData asynchronously. The loop yields once per frame until it
             // is done, so the list is never read while partly filled.
-            var awaiter = adventureMapProvider.GetInternalSkirmishLevelsData(result2).GetAwaiter();
+            var awaiter = adventureMapProvider.GetInternalSkirmishLevelsData(mapsData).GetAwaiter();
             while (!awaiter.IsCompleted)
             {
                 yield return null;
@@ -462,10 +462,10 @@ namespace SongsOfConquest.Client.Autoplay
             // SingleOrDefault throws if more than one map name contains the rotation entry. If
             // nothing matches, the default has a null name, and the code falls back to the first
             // map without "DEV_" in its name. First throws if every map is a DEV_ map.
-            var data = result2.SingleOrDefault(x => x.name.Contains(mapToLoad));
+            var data = mapsData.SingleOrDefault(x => x.name.Contains(mapToLoad));
             if (data.name == null || !data.name.Contains(mapToLoad))
             {
-                data = result2.First(x => !x.name.Contains("DEV_"));
+                data = mapsData.First(x => !x.name.Contains("DEV_"));
             }
 
             LoadMap(adventureMapProvider, data);
