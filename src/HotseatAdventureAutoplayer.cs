@@ -372,7 +372,7 @@ namespace SongsOfConquest.Client.Autoplay
 
             bugReporter.SetTitle($"[AUTOMATIC AI BUG REPORT] Everything stopped on {mapName}");
             bugReporter.SetNotesAndReproductionSteps(
-                $"I was walking around having a good time. Then everything stopped. I'm shutting the application down.");
+                "I was walking around having a good time. Then everything stopped. I'm shutting the application down.");
             bugReporter.SetReportField("ContactEmail", "qa.reports@studio.example");
 
             var savedata = saver.SerializeForBugreport();
@@ -381,7 +381,7 @@ namespace SongsOfConquest.Client.Autoplay
             if (savedata != null && savedata.Length > 0)
             {
                 bugReporter.AddAttachment(
-                    $"AutomaticBugReportSave_{System.DateTime.Now:yyyyMMdd_HHmm}.sav",
+                    $"AutomaticBugReportSave_{DateTime.Now:yyyyMMdd_HHmm}.sav",
                     BugReporter.AttachmentType.Save,
                     savedata);
             }
