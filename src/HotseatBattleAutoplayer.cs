@@ -120,7 +120,7 @@ namespace SongsOfConquest.Client.Autoplay
             _postBattleTimer -= _time.DeltaTime;
             if (_postBattleTimer <= 0)
             {
-                // Pushes the timer far below zero's reach so the abandon call fires only once
+                // Pushes the timer far above zero so the abandon call fires only once
                 // while the scene unloads; HandlePostBattleEnter resets it to ten seconds on the
                 // next post-battle scene.
                 _postBattleTimer = 9999f;
