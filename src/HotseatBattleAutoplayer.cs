@@ -4,6 +4,7 @@ using SongsOfConquest.Client.Battle.AsyncOperations;
 using SongsOfConquest.Client.Menu;
 using SongsOfConquest.Client.Menu.Loading;
 using SongsOfConquest.Common;
+using SongsOfConquest.Common.Ai;
 using SongsOfConquest.Common.Army;
 using Zenject;
 
@@ -94,12 +95,12 @@ namespace SongsOfConquest.Client.Autoplay
                 // Both sides are built from the same arguments, so attacker and defender get the
                 // same budget of 50000.
                 battleSettings.AttackerArmy = _armyFactory.Create(startingMoney, 8, TroopUpgradeType.None, TroopUpgradeType.Max);
-                battleSettings.AttackerAIMode = SongsOfConquest.Common.Ai.AiMode.Humanity;
-                battleSettings.AttackerAIDifficulty = SongsOfConquest.Common.Ai.AiDifficulty.Normal;
+                battleSettings.AttackerAIMode = AiMode.Humanity;
+                battleSettings.AttackerAIDifficulty = AiDifficulty.Normal;
 
                 battleSettings.DefenderArmy = _armyFactory.Create(startingMoney, 8, TroopUpgradeType.None, TroopUpgradeType.Max);
-                battleSettings.DefenderAIMode = SongsOfConquest.Common.Ai.AiMode.Humanity;
-                battleSettings.DefenderAIDifficulty = SongsOfConquest.Common.Ai.AiDifficulty.Normal;
+                battleSettings.DefenderAIMode = AiMode.Humanity;
+                battleSettings.DefenderAIDifficulty = AiDifficulty.Normal;
 
                 // The settings are bound only for AOHostVSAIBattle, so other types in that
                 // container cannot receive this instance.
